@@ -60,6 +60,12 @@ namespace SELLERO
 
         protected abstract void RegisterTimerEvent();
 
+        // Code page 1251, used by CleanUpFile, needs the code-pages provider on .NET.
+        static DebugBase()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         private const int maxNumOfLinesInFile = 150000;
 
         /// <summary>
@@ -166,7 +172,7 @@ namespace SELLERO
             string path = "";
             if (getFullPathMethodCounter < 10)
             {
-                path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\MonSELLERO\\";
+                path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MonSELLERO") + Path.DirectorySeparatorChar;
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
