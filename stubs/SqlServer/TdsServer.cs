@@ -246,7 +246,7 @@ namespace SqlServerStandIn
                     else
                         parts.Add(Done(0x0001, 0, 0));
                 }
-                catch (SqliteException e)
+                catch (Exception e)
                 {
                     parts.Add(Error(e.Message));
                     parts.Add(Done(0x0003, 0, 0));
