@@ -84,81 +84,86 @@ namespace SELLERO
         /// <param name="e"></param>
         public void flushTimer_Elapsed(Object sender, ElapsedEventArgs e)
         {
-            // The flag skips a tick that comes while the previous one is still writing, but it is
-            // not locked, so two ticks can still both enter.
-            if (flushWorking == false)
+            // The flag, taken atomically, skips a tick that comes while the previous one is still
+            // writing.
+            if (Interlocked.Exchange(ref flushWorking, true) == false)
             {
-                flushWorking = true;
-                int bufferSize = 0;
-                Dictionary<string, Queue<string>> localBuffer = new Dictionary<string, Queue<string>>();
-                // Queued lines are moved out under the lock so disk writes happen outside it and
-                // writers are not blocked.
-                lock (buffer)
+                try
                 {
-                    foreach (KeyValuePair<string, Queue<string>> element in buffer)
+                    int bufferSize = 0;
+                    Dictionary<string, Queue<string>> localBuffer = new Dictionary<string, Queue<string>>();
+                    // Queued lines are moved out under the lock so disk writes happen outside it and
+                    // writers are not blocked.
+                    lock (buffer)
                     {
-                        localBuffer.Add(element.Key, new Queue<string>());
-                        bufferSize = element.Value.Count;
-                        if (bufferSize > 0)
-                            for (int i = 0; i < bufferSize; i++)
-                                localBuffer[element.Key].Enqueue(element.Value.Dequeue());
-                    }
-
-                }
-                // work
-
-                foreach (KeyValuePair<string, Queue<string>> element in localBuffer)
-                {
-
-                    StreamWriter sw = null;
-
-                    if (streamWriters.ContainsKey(GetFullPath(element.Key)))
-                    {
-                        // Извлекаем объект
-                        sw = streamWriters[GetFullPath(element.Key)];
-                    }
-                    else
-                    {
-                        sw = new StreamWriter(GetFullPath(element.Key), true);
-                        streamWriters.Add(GetFullPath(element.Key), sw);
-                    }
-
-                    int numOfElements = element.Value.Count;
-                    for (int i = 0; i < numOfElements; i++){
-                        // WriteLine plus NewLine leaves a blank line after each entry; CleanUpFile
-                        // skips blank lines when it counts.
-                        sw.WriteLine(element.Value.Dequeue() + Environment.NewLine);
-                    }
-                    // Записали в поток, но еще ничего не записалось в файл, для этого нужен flush
-                    sw.Flush();
-                
-
-                    // Roughly one flush in 100 per file closes and reopens the writer and checks
-                    // the size, so the file is not held open while it is trimmed.
-                    int decision = randomizer.Next(0, 100);
-                    if (decision == 42)
-                    {
-                        sw.Close();
-                        streamWriters.Remove(GetFullPath(element.Key));
-
-                        FileInfo fi = new FileInfo(GetFullPath(element.Key));
-
-                        // Above about 15 MB the file is cut to its last 150000 non-blank lines.
-                        if (fi.Length > 15000000 /*15Mb*/)
+                        foreach (KeyValuePair<string, Queue<string>> element in buffer)
                         {
-                            CleanUpFile(DebugBase.maxNumOfLinesInFile, element.Key);
+                            localBuffer.Add(element.Key, new Queue<string>());
+                            bufferSize = element.Value.Count;
+                            if (bufferSize > 0)
+                                for (int i = 0; i < bufferSize; i++)
+                                    localBuffer[element.Key].Enqueue(element.Value.Dequeue());
                         }
 
-                        sw = new StreamWriter(GetFullPath(element.Key), true);
-                        streamWriters.Add(GetFullPath(element.Key), sw);
-
-                        cleanFilesCounters[element.Key] = 0;
                     }
+                    // work
 
+                    foreach (KeyValuePair<string, Queue<string>> element in localBuffer)
+                    {
+
+                        StreamWriter sw = null;
+
+                        if (streamWriters.ContainsKey(GetFullPath(element.Key)))
+                        {
+                            // Извлекаем объект
+                            sw = streamWriters[GetFullPath(element.Key)];
+                        }
+                        else
+                        {
+                            sw = new StreamWriter(GetFullPath(element.Key), true);
+                            streamWriters.Add(GetFullPath(element.Key), sw);
+                        }
+
+                        int numOfElements = element.Value.Count;
+                        for (int i = 0; i < numOfElements; i++){
+                            // WriteLine plus NewLine leaves a blank line after each entry; CleanUpFile
+                            // skips blank lines when it counts.
+                            sw.WriteLine(element.Value.Dequeue() + Environment.NewLine);
+                        }
+                        // Записали в поток, но еще ничего не записалось в файл, для этого нужен flush
+                        sw.Flush();
+                
+
+                        // Roughly one flush in 100 per file closes and reopens the writer and checks
+                        // the size, so the file is not held open while it is trimmed.
+                        int decision = randomizer.Next(0, 100);
+                        if (decision == 42)
+                        {
+                            sw.Close();
+                            streamWriters.Remove(GetFullPath(element.Key));
+
+                            FileInfo fi = new FileInfo(GetFullPath(element.Key));
+
+                            // Above about 15 MB the file is cut to its last 150000 non-blank lines.
+                            if (fi.Length > 15000000 /*15Mb*/)
+                            {
+                                CleanUpFile(DebugBase.maxNumOfLinesInFile, element.Key);
+                            }
+
+                            sw = new StreamWriter(GetFullPath(element.Key), true);
+                            streamWriters.Add(GetFullPath(element.Key), sw);
+
+                            cleanFilesCounters[element.Key] = 0;
+                        }
+
+                    }
+                    localBuffer.Clear();
                 }
-                localBuffer.Clear();
-                // Clear the localBuffer (outgoing event interruption is coming)
-                flushWorking = false;
+                finally
+                {
+                    // Clear the localBuffer (outgoing event interruption is coming)
+                    flushWorking = false;
+                }
             }
         }
 
@@ -252,94 +257,98 @@ namespace SELLERO
         protected void CleanUpFile(int _numOfLinesToLeave, string _fileName)
         {
             cleaningFile = true;
-
-            bool success = false;
-            
-            string tempFileName = _fileName + ".temp";
-            System.IO.StreamReader r = null;
             try
             {
-                // Read and written as code page 1251, while WriteTextToFile writes with
-                // Encoding.Default.
-                r = new StreamReader(GetFullPath(_fileName), Encoding.GetEncoding(1251));
-                success = true;
-            }
-            catch { }
-
-            if (success)
-            {
-                string str;
-
-                int logNumOfLines = 0;
-
-                while ((str = r.ReadLine()) != null)
+                bool success = false;
+            
+                string tempFileName = _fileName + ".temp";
+                System.IO.StreamReader r = null;
+                try
                 {
-                    if (str != "")
-                    {
-                        logNumOfLines++;
-                    }
-                }
-
-                if (logNumOfLines > _numOfLinesToLeave)
-                {
-                    r.Close();
+                    // Read and written as code page 1251, while WriteTextToFile writes with
+                    // Encoding.Default.
                     r = new StreamReader(GetFullPath(_fileName), Encoding.GetEncoding(1251));
-
-                    StreamWriter w = null;
-
-                    success = false;
-                    try
-                    {
-                        w = new StreamWriter(GetFullPath(tempFileName), false, Encoding.GetEncoding(1251));
-                        success = true;
-
-                    }
-                    catch { }
-
-                    if (success)
-                    {
-                        int current = 0;
-
-                        while ((str = r.ReadLine()) != null)
-                        {
-                            if (str != "")
-                            {
-                                current++;
-                            }
-
-                            // With 200000 lines and 150000 to keep, copying starts at the 50001st
-                            // non-blank line; blank lines after it are copied too.
-                            if (logNumOfLines - current < _numOfLinesToLeave)
-                            {
-                                try
-                                {
-                                    w.WriteLine(str);
-                                }
-                                catch { break; }
-
-                                if (current % 100 == 0 /*number must be the same as in the "if" case*/)
-                                {
-                                    w.Flush();
-                                }
-                            }
-                        }
-
-                        w.WriteLine("[" + DateTime.Now.ToString() + "] Log file cleaned up.");
-
-                        r.Close();
-                        w.Close();
-
-                        // The original is deleted before the move, so a failing move leaves only
-                        // the .temp file.
-                        File.Delete(GetFullPath(_fileName));
-                        File.Move(GetFullPath(tempFileName), GetFullPath(_fileName));
-                    }
+                    success = true;
                 }
+                catch { }
 
-                r.Close();
+                if (success)
+                {
+                    string str;
+
+                    int logNumOfLines = 0;
+
+                    while ((str = r.ReadLine()) != null)
+                    {
+                        if (str != "")
+                        {
+                            logNumOfLines++;
+                        }
+                    }
+
+                    if (logNumOfLines > _numOfLinesToLeave)
+                    {
+                        r.Close();
+                        r = new StreamReader(GetFullPath(_fileName), Encoding.GetEncoding(1251));
+
+                        StreamWriter w = null;
+
+                        success = false;
+                        try
+                        {
+                            w = new StreamWriter(GetFullPath(tempFileName), false, Encoding.GetEncoding(1251));
+                            success = true;
+
+                        }
+                        catch { }
+
+                        if (success)
+                        {
+                            int current = 0;
+
+                            while ((str = r.ReadLine()) != null)
+                            {
+                                if (str != "")
+                                {
+                                    current++;
+                                }
+
+                                // With 200000 lines and 150000 to keep, copying starts at the 50001st
+                                // non-blank line; blank lines after it are copied too.
+                                if (logNumOfLines - current < _numOfLinesToLeave)
+                                {
+                                    try
+                                    {
+                                        w.WriteLine(str);
+                                    }
+                                    catch { break; }
+
+                                    if (current % 100 == 0 /*number must be the same as in the "if" case*/)
+                                    {
+                                        w.Flush();
+                                    }
+                                }
+                            }
+
+                            w.WriteLine("[" + DateTime.Now.ToString() + "] Log file cleaned up.");
+
+                            r.Close();
+                            w.Close();
+
+                            // The original is deleted before the move, so a failing move leaves only
+                            // the .temp file.
+                            File.Delete(GetFullPath(_fileName));
+                            File.Move(GetFullPath(tempFileName), GetFullPath(_fileName));
+                        }
+                    }
+
+                    r.Close();
+                }
             }
-
-            cleaningFile = false;
+            finally
+            {
+                cleaningFile = false;
+            }
         }
 
 

@@ -30,6 +30,22 @@ namespace SELLERO.Tests
         }
 
         [Fact]
+        public void TickThatCannotOpenItsFileDoesNotStopLaterTicks()
+        {
+            string folder = UseNewConfigFolder();
+            TestLog log = new TestLog();
+            Directory.CreateDirectory(Path.Combine(folder, "log_server.txt"));
+            log.AddMessage("unit 7 waiting");
+            Assert.ThrowsAny<Exception>(() => log.flushTimer_Elapsed(null, null));
+
+            Directory.Delete(Path.Combine(folder, "log_server.txt"));
+            log.AddMessage("unit 7 connected");
+            log.flushTimer_Elapsed(null, null);
+
+            Assert.Contains(": unit 7 connected", File.ReadAllText(Path.Combine(folder, "log_server.txt")));
+        }
+
+        [Fact]
         public void CleanUpFileKeepsLastEntries()
         {
             string folder = UseNewConfigFolder();
