@@ -417,8 +417,8 @@ namespace SELLERO
 
 
             // Covers every flag except AutoMode, so the error list appears when any of them is
-            // false. Only the WasConnection entry ends with a period.
-            if (condOk == false || temperatureOk == false || haveAlarms == false || processorOk == false || voltageOk == false
+            // false, or when HaveAlarms is true. Only the WasConnection entry ends with a period.
+            if (condOk == false || temperatureOk == false || haveAlarms == true || processorOk == false || voltageOk == false
                 || connectOk == false || haveErrors == false || wasConnection == false)
             {
                 ret += "Ошибки: ";
@@ -426,7 +426,7 @@ namespace SELLERO
                     ret += "ошибка кондиционера; ";
                 if (temperatureOk == false)
                     ret += "ошибка значения температуры; ";
-                if (haveAlarms == false)
+                if (haveAlarms == true)
                     ret += "есть аварийные сигналы; ";
                 if (processorOk == false)
                     ret += "ошибка питания процессора; ";

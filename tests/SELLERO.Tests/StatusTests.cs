@@ -23,7 +23,9 @@ namespace SELLERO.Tests
             Assert.DoesNotContain("ошибка кондиционера", status.ToString());
             // Every bit from 1 to 7 clears its own flag; WasConnection stays set.
             Assert.Equal("100000001", Decode(0xFF).GetXmlValue());
-            Assert.Contains("Ошибок не было.", Decode(0x00).ToString());
+            // Bit 3 set means no active alarms; clear means there are some.
+            Assert.Contains("Ошибок не было.", Decode(0x08).ToString());
+            Assert.Contains("есть аварийные сигналы", Decode(0x00).ToString());
         }
 
         [Fact]
