@@ -37,10 +37,8 @@ namespace SELLERO
                 }
                 else
                 {
+                    // Query in TestConnection has already raised ConnectionLostEvent.
                     connected = false;
-                    if (ConnectionLostEvent != null)
-                        ConnectionLostEvent();
-
                     return false;
                 }
             }
@@ -121,12 +119,9 @@ namespace SELLERO
                 }
                 catch (Exception e)
                 {     
-                    debug.AddSQLException(e,query);
                     if (debug_enabled)
-                    {
                         debug.AddSQLException(e,query);
-                        lastError = e.Message;
-                    }
+                    lastError = e.Message;
                     if (!e.Message.Contains("transport-level") && !e.Message.Contains("an open and available Connection"))
                     {
                         conected = true;

@@ -63,9 +63,17 @@ namespace SELLERO
                 SMTP.Credentials = auth;
 
                 if (!_async)
+                {
                     SMTP.Send(oMail);
+                    oMail.Dispose();
+                    SMTP.Dispose();
+                }
                 else
+                {
+                    // Released when the send ends.
+                    SMTP.SendCompleted += delegate { oMail.Dispose(); SMTP.Dispose(); };
                     SMTP.SendAsync(oMail, "asda");
+                }
             }
         }
 
