@@ -52,20 +52,17 @@ namespace SELLERO
             debug = debugObject;
             debug_enabled = true;
 
-            string connectionstr;
-            connectionstr = "Data Source=" + host + ";Initial Catalog=" + dbname + ";";
+            connectionString = "Data Source=" + host + ";Initial Catalog=" + dbname + ";";
             if (integratedSecurity == true)
             {
-                connectionstr += "Integrated Security=True";
+                connectionString += "Integrated Security=True";
             }
             else
             {
-                connectionstr += "User Id=" + login + ";Password=" + password + ";";
+                connectionString += "User Id=" + login + ";Password=" + password + ";";
             }
 
-            connectionString = connectionstr;
-
-            connection = new SqlConnection(connectionstr);
+            connection = new SqlConnection(connectionString);
             connected = false;
         }
 
@@ -103,7 +100,7 @@ namespace SELLERO
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public bool Query(string query)
         {
-            bool conected = false;
+            bool connectionAlive = false;
             bool success = false;
 
             if (connected)
@@ -115,7 +112,7 @@ namespace SELLERO
                 { 
                     command.ExecuteScalar();
                     success = true;
-                    conected = true;
+                    connectionAlive = true;
                 }
                 catch (Exception e)
                 {     
@@ -124,7 +121,7 @@ namespace SELLERO
                     lastError = e.Message;
                     if (!e.Message.Contains("transport-level") && !e.Message.Contains("an open and available Connection"))
                     {
-                        conected = true;
+                        connectionAlive = true;
                     }
                 }
             }
@@ -134,7 +131,7 @@ namespace SELLERO
             }
 
 
-            if (conected == false)
+            if (connectionAlive == false)
             {
                 if (debug_enabled)
                     debug.AddException("Error during SQL-query:\n" + query + "\n\nLost connection.\n");
@@ -151,7 +148,7 @@ namespace SELLERO
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public DataTable GetTable(string query)
         {
-            bool conected = false;
+            bool connectionAlive = false;
             bool success = false;
             DataSet results = new DataSet();
             if (connected)
@@ -164,7 +161,7 @@ namespace SELLERO
                     adapter.SelectCommand = cmd;
                     adapter.Fill(results);
                     success = true;
-                    conected = true;
+                    connectionAlive = true;
 
                     adapter.Dispose();
                 }
@@ -175,13 +172,13 @@ namespace SELLERO
              
                     if ( !e.Message.Contains("transport-level") &&  !e.Message.Contains("an open and available Connection"))
                     {
-                        conected = true;
+                        connectionAlive = true;
                         lastError = e.Message;
                     }
                 }
             }
 
-            if (conected == false)
+            if (connectionAlive == false)
             {
                 if (debug_enabled)
                     debug.AddException("Error during SQL-query:\n" + query + "\n\nLost connection during query.");
@@ -225,10 +222,7 @@ namespace SELLERO
             else
             {
                 table = GetTable("SELECT TOP 1 * FROM [" + EscapeIdentifier(_tableName) + "]");
-                bool bRet = false;
-                if (table != null && table.Columns[_fieldName] != null)
-                    bRet = true;
-                return bRet;
+                return table != null && table.Columns[_fieldName] != null;
             }
         }
 
