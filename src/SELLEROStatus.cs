@@ -348,15 +348,15 @@ namespace SELLERO
             {
                 if (_value.Length == 9)
                 {
-                    autoMode = _value[0] == '1' ? true : false;
-                    condOk = _value[1] == '1' ? true : false;
-                    temperatureOk = _value[2] == '1' ? true : false;
-                    haveAlarms = _value[3] == '1' ? true : false;
-                    processorOk = _value[4] == '1' ? true : false;
-                    voltageOk = _value[5] == '1' ? true : false;
-                    connectOk = _value[6] == '1' ? true : false;
-                    haveErrors = _value[7] == '1' ? true : false;
-                    wasConnection = _value[8] == '1' ? true : false;
+                    autoMode = _value[0] == '1';
+                    condOk = _value[1] == '1';
+                    temperatureOk = _value[2] == '1';
+                    haveAlarms = _value[3] == '1';
+                    processorOk = _value[4] == '1';
+                    voltageOk = _value[5] == '1';
+                    connectOk = _value[6] == '1';
+                    haveErrors = _value[7] == '1';
+                    wasConnection = _value[8] == '1';
                 }
                 else throw new Exception("SELLEROStatus.LoadFromXmlValue(): incorrect value (" + _value + ")");
             }

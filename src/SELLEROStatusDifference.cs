@@ -28,7 +28,7 @@ namespace SELLERO
         /// </summary>
         public SELLEROStatusDifference(SELLEROStatus current_status, SELLEROStatus previous_status)
         {
-            int num = 0;
+            int numOfChanges = 0;
 
             if (current_status.AutoMode == previous_status.AutoMode)
                 AutoModeChanged = 0;
@@ -36,7 +36,7 @@ namespace SELLERO
             {
                 if (current_status.AutoMode == true) AutoModeChanged = 1;
                 else AutoModeChanged = -1;
-                num += 1;
+                numOfChanges += 1;
             }
             if (current_status.CondOk == previous_status.CondOk)
                 CondOkChanged = 0;
@@ -44,7 +44,7 @@ namespace SELLERO
             {
                 if (current_status.CondOk == true) CondOkChanged = 1;
                 else CondOkChanged = -1;
-                num += 1;
+                numOfChanges += 1;
             }
             if (current_status.TemperatureOk == previous_status.TemperatureOk)
                 TemperatureOkChanged = 0;
@@ -52,7 +52,7 @@ namespace SELLERO
             {
                 if (current_status.TemperatureOk == true) TemperatureOkChanged = 1;
                 else TemperatureOkChanged = -1;
-                num += 1;
+                numOfChanges += 1;
             }
             if (current_status.HaveAlarms == previous_status.HaveAlarms)
                 HaveAlarmsChanged = 0;
@@ -60,7 +60,7 @@ namespace SELLERO
             {
                 if (current_status.HaveAlarms == true) HaveAlarmsChanged = 1;
                 else HaveAlarmsChanged = -1;
-                num += 1;
+                numOfChanges += 1;
             }
             if (current_status.ProcessorOk == previous_status.ProcessorOk)
                 ProcessorOkChanged = 0;
@@ -68,7 +68,7 @@ namespace SELLERO
             {
                 if (current_status.ProcessorOk == true) ProcessorOkChanged = 1;
                 else ProcessorOkChanged = -1;
-                num += 1;
+                numOfChanges += 1;
             }
             if (current_status.VoltageOk == previous_status.VoltageOk)
                 VoltageOkChanged = 0;
@@ -76,7 +76,7 @@ namespace SELLERO
             {
                 if (current_status.VoltageOk == true) VoltageOkChanged = 1;
                 else VoltageOkChanged = -1;
-                num += 1;
+                numOfChanges += 1;
             }
             if (current_status.ConnectOk == previous_status.ConnectOk)
                 ConnectOkChanged = 0;
@@ -84,7 +84,7 @@ namespace SELLERO
             {
                 if (current_status.ConnectOk == true) ConnectOkChanged = 1;
                 else ConnectOkChanged = -1;
-                num += 1;
+                numOfChanges += 1;
             }
             if (current_status.HaveErrors == previous_status.HaveErrors)
                 HaveErrorsChanged = 0;
@@ -92,7 +92,7 @@ namespace SELLERO
             {
                 if (current_status.HaveErrors == true) HaveErrorsChanged = 1;
                 else HaveErrorsChanged = -1;
-                num += 1;
+                numOfChanges += 1;
             }
             if (current_status.WasConnection == previous_status.WasConnection)
                 WasConnectionChanged = 0;
@@ -100,14 +100,14 @@ namespace SELLERO
             {
                 if (current_status.WasConnection == true) WasConnectionChanged = 1;
                 else WasConnectionChanged = -1;
-                num += 1;
+                numOfChanges += 1;
             }
 
             // DeviceRestarted is set only when no flag changed and every flag except AutoMode is
             // true in the current status. With FillFromByte, both a byte of 0x00 and a byte of
             // 0x01 decode to that state, because bits 1 to 7 are clear and WasConnection is always
             // true. So two such reports in a row set it.
-            if (num == 0
+            if (numOfChanges == 0
                 && current_status.CondOk == true
                 && current_status.ConnectOk == true
                 && current_status.HaveAlarms == true
@@ -122,7 +122,7 @@ namespace SELLERO
             }
 
             // Counted once here. RemoveOneChange leaves it unchanged.
-            NumOfChanges = num;
+            NumOfChanges = numOfChanges;
         }
         /// <summary>
         /// The order of the checks decides the result. Only the first changed field, in the order
