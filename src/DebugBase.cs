@@ -157,11 +157,11 @@ namespace SELLERO
                         }
 
                     }
+                    // Clear the localBuffer (outgoing event interruption is coming)
                     localBuffer.Clear();
                 }
                 finally
                 {
-                    // Clear the localBuffer (outgoing event interruption is coming)
                     flushWorking = false;
                 }
             }
@@ -229,12 +229,10 @@ namespace SELLERO
                 try
                 {
                     System.IO.FileStream f = new System.IO.FileStream(GetFullPath(fileName), System.IO.FileMode.Append, System.IO.FileAccess.Write);
-                    System.Text.Encoding b = System.Text.Encoding.Default;
-
-                    byte[] array1 = b.GetBytes(
+                    byte[] bytes = System.Text.Encoding.Default.GetBytes(
                         DateTime.Now.ToString() + ": " + message + Environment.NewLine + Environment.NewLine
                     );
-                    f.Write(array1, 0, array1.Length);
+                    f.Write(bytes, 0, bytes.Length);
                     f.Close();
                 }
                 catch { }
