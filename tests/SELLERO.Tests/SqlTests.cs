@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SELLERO.Tests
 {
-    /// <summary>The library's SQL-backed jobs against the SQL Server stand-in, schema applied.</summary>
+    /// <summary>The library's SQL-backed parts against the SQL Server stand-in, schema applied.</summary>
     public class SqlTests : IDisposable
     {
         readonly string databaseFile = Path.Combine(Directory.CreateTempSubdirectory("sellero-db").FullName, "sellero.db");
